@@ -100,4 +100,15 @@ internal static partial class Program
         Directory.CreateDirectory(def);
         return def;
     }
+
+    /// <summary>Nome da instancia unica: fixo, ou por --test-instance= para instancias de teste lado a lado.</summary>
+    private static string ResolveMutexName(string[] args)
+    {
+        foreach (string a in args)
+        {
+            if (a.StartsWith("--test-instance=", StringComparison.OrdinalIgnoreCase) && a.Length > "--test-instance=".Length)
+                return "DalveRel.Bridge." + a["--test-instance=".Length..];
+        }
+        return "DalveRel.Bridge";
+    }
 }

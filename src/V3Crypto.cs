@@ -48,6 +48,51 @@ sealed class V3Crypto : IDisposable
         header[52] = _channel; header[53] = 0; BinaryPrimitives.WriteUInt16LittleEndian(header.Slice(54, 2), size);
     }
 
+    public byte[] Seal(ReadOnlySpan<byte> opus)
+    {
+        if (opus.Length is < 1 or > 400) throw new InvalidDataException("voice frame size");
+        lock (_gate)
+        {
+            ObjectDisposedException.ThrowIf(_disposed, this);
+            if (_next > uint.MaxValue) throw new InvalidDataException("voice counter exhausted");
+            var counter = (uint)_next++;
+            var packet = new byte[56 + opus.Length + 16];
+            Header(packet, counter, (ushort)opus.Length);
+            _aes.Encrypt(Nonce(counter), opus, packet.AsSpan(56, opus.Length), packet.AsSpan(56 + opus.Length), packet.AsSpan(0, 56));
+            return packet;
+        }
+    }
+
+    public bool Open(ReadOnlySpan<byte> packet, Span<byte> opus, out int count)
+    {
+        count = 0;
+        if (packet.Length is < 73 or > 472) return false;
+        var size = BinaryPrimitives.ReadUInt16LittleEndian(packet.Slice(54, 2));
+        var counter = BinaryPrimitives.ReadUInt32LittleEndian(packet.Slice(48, 4));
+        if (packet.Length != 56 + size + 16 || opus.Length < size) return false;
+        Span<byte> expected = stackalloc byte[56];
+        lock (_gate)
+        {
+            if (_disposed) return false;
+            Header(expected, counter, size);
+            if (!packet[..56].SequenceEqual(expected) || _seen.Contains(counter) || (_hasHighest && IsStale(counter))) return false;
+            try { _aes.Decrypt(Nonce(counter), packet.Slice(56, size), packet.Slice(56 + size, 16), opus[..size], packet[..56]); }
+            catch (CryptographicException) { CryptographicOperations.ZeroMemory(opus[..size]); return false; }
+            _seen.Add(counter);
+            if (!_hasHighest || counter > _highest) { _highest = counter; _hasHighest = true; _seen.RemoveWhere(IsStale); }
+            count = size;
+            return true;
+        }
+    }
+
+    byte[] Nonce(uint counter)
+    {
+        var nonce = new byte[12];
+        _prefix.CopyTo(nonce, 0);
+        BinaryPrimitives.WriteUInt32LittleEndian(nonce.AsSpan(8), counter);
+        return nonce;
+    }
+
     public void Dispose() { lock (_gate) { if (_disposed) return; _disposed = true; _aes.Dispose(); _seen.Clear(); } }
     bool IsStale(uint value) => value < _highest && _highest - value >= 256;
 }

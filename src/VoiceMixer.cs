@@ -195,7 +195,7 @@ internal sealed class VoiceMixer : IWaveProvider
 
         private void ComputeGains(VoiceChannel channel, int dx, int dy, int prox, bool spatial)
         {
-            if (channel != VoiceChannel.Proximity || !spatial)
+            if (channel != VoiceChannel.World || !spatial)
             {
                 _targetLeft = 1f;
                 _targetRight = 1f;

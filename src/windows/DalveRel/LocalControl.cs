@@ -303,7 +303,7 @@ internal sealed class LocalControl : IAsyncDisposable
 
             case "config":
                 ApplyConfig(message);
-                await _link.SendStateAsync().ConfigureAwait(false);
+                await _link.SendStateAsync(_life.Token).ConfigureAwait(false);
                 await PushStatusAsync().ConfigureAwait(false);
                 break;
 
