@@ -163,6 +163,7 @@ sealed class RelayLink : IAsyncDisposable
         socket?.Dispose();
         _session = null;
         SelfId = 0;
+        RosterJson = null;
         _expectedPeerId = 0;
         _reauthorizing = false;
         _v3Grant = null;

@@ -7,6 +7,7 @@ namespace DalveRel.Tests;
 public class VoiceTests : IClassFixture<StandIn>
 {
     private const string Api = "http://127.0.0.1:47810/api/voice.php";
+    private readonly string _run = Guid.NewGuid().ToString("N");   // nonces novos a cada teste
 
     private static object Session(string name, string nonce, string api = Api) => new { protocol = 1, api, name, nonce };
 
@@ -38,18 +39,88 @@ public class VoiceTests : IClassFixture<StandIn>
     [Fact]
     public async Task Protocol1AliceIsHeardByBobUntilHeIsMutedOrStopsListening()
     {
-        var (alice, bob, aliceId) = await TwoPlayersAsync(name => Session(name, name + "-nonce-1"));
+        var (alice, bob, aliceId) = await TwoPlayersAsync(name => Session(name, name + _run + "-1"));
         await using var _ = alice;
         await using var __ = bob;
 
         Assert.True((await HearAsync(bob)).Left < 0.001);
         await alice.SendAsync(new { t = "ptt", down = true });
         await bob.StatusAsync(s => s["speakers"]!.AsArray().Any(id => id!.GetValue<uint>() == aliceId));
-        Assert.True((await HearAsync(bob)).Left > 0.05);
+        var near = await HearAsync(bob);
+        Assert.True(near.Left > 0.05 && Math.Abs(near.Left - near.Right) < 0.01);
+
+        await alice.SendAsync(new { t = "pos", x = 5, y = 0, z = 7 });
+        var right = await HearAsync(bob);
+        Assert.True(right.Right > 1.5 * right.Left && right.Left < near.Left);
+        await bob.SendAsync(new { t = "config", spatial = false });
+        var flat = await HearAsync(bob);
+        Assert.True(Math.Abs(flat.Left - near.Left) < 0.01 && Math.Abs(flat.Left - flat.Right) < 0.01);
 
         await bob.SendAsync(new { t = "mute_peers", ids = new[] { aliceId } });
         Assert.True((await HearAsync(bob)).Left < 0.001);
         await bob.SendAsync(new { t = "mute_peers", ids = Array.Empty<uint>() });
+        Assert.True((await HearAsync(bob)).Left > 0.05);
+        await bob.SendAsync(new { t = "config", listen = new { world = false } });
+        Assert.True((await HearAsync(bob)).Left < 0.001);
+        await bob.SendAsync(new { t = "config", listen = new { world = true } });
+        Assert.True((await HearAsync(bob)).Left > 0.05);
+        await alice.SendAsync(new { t = "ptt", down = false });
+        Assert.True((await HearAsync(bob)).Left < 0.001);
+    }
+
+    [Fact]
+    public async Task RefreshKeepsTheLinkDisconnectLeavesAndAReplacedNonceAsksForASession()
+    {
+        var (alice, bob, aliceId) = await TwoPlayersAsync(name => Session(name, name + _run + "-1"));
+        await using var _a = alice;
+        await using var _b = bob;
+        await alice.SendAsync(new { t = "session", session = Session("Alice", "Alice" + _run + "-2"), rebind = false });
+        await Task.Delay(1000);
+        Assert.Equal(aliceId, Id(await alice.StatusAsync(s => s["state"]!.GetValue<string>() == "online")));
+
+        await alice.SendAsync(new { t = "disconnect" });
+        var idle = await alice.StatusAsync(s => s["state"]!.GetValue<string>() == "idle" && !s["audio"]!.GetValue<bool>());
+        Assert.Null(idle["roster"]);
+        await bob.StatusAsync(s => !Lists(s, aliceId));
+
+        await alice.SendAsync(new { t = "session", session = Session("Alice", "Alice" + _run + "-3") });
+        await alice.StatusAsync(s => s["state"]!.GetValue<string>() == "online");
+        await alice.SendAsync(new { t = "session", session = Session("Alice", "Alice" + _run + "-1") });
+        await alice.WaitAsync("need_session");
+    }
+
+    [Fact]
+    public async Task Protocol2PrivateCallIsHeardBothWaysAcrossAReauthorization()
+    {
+        string call = Convert.ToHexStringLower(Guid.NewGuid().ToByteArray());
+        object Session(string name) => new
+        {
+            protocol = 2, api = "https://voice.example/api/voice_v2.php", identityNamespace = new string('a', 64),
+            worldId = "golden", characterId = name == "Alice" ? 1 : 2, engineSessionId = new string(name == "Alice" ? 'b' : 'c', 64),
+            callId = call, nonce = name + _run
+        };
+        var (alice, bob, _) = await TwoPlayersAsync(Session);
+        await using var _a = alice;
+        await using var _b = bob;
+        foreach (var game in new[] { alice, bob })
+            await game.SendAsync(new { t = "config", speak = "private", ptt = false });
+        Assert.True((await HearAsync(bob)).Left > 0.05);
+
+        await Task.Delay(12_000);   // o primeiro ticket (20 s) e renovado 10 s antes de vencer
+        string log = File.ReadAllText(Path.Combine(bob.Dir, "bridge.log"));
+        Assert.True(log.Split("ticket ok").Length > 2 && log.Split("conectado ao relay").Length == 2, log);
+        Assert.True((await HearAsync(bob)).Left > 0.05);
+    }
+
+    [Fact]
+    public async Task Protocol3WorldIsHeardAndListenOffDropsIt()
+    {
+        var (alice, bob, _) = await TwoPlayersAsync(name => Session(name, name + _run, "https://game.example/api/voice.php?worldId=golden"));
+        await using var _a = alice;
+        await using var _b = bob;
+        await alice.SendAsync(new { t = "ptt", down = true });
+        Assert.True((await HearAsync(bob)).Left > 0.05);
+        await Task.Delay(11_000);   // renovacao na metade do ttl (20 s)
         Assert.True((await HearAsync(bob)).Left > 0.05);
         await bob.SendAsync(new { t = "config", listen = new { world = false } });
         Assert.True((await HearAsync(bob)).Left < 0.001);
