@@ -60,5 +60,9 @@ public class BridgeTests
         var devices = await game.WaitAsync("devices");
         Assert.Equal("Microfone stand-in", devices["mics"]![0]!.GetValue<string>());
         Assert.Equal("Alto-falante stand-in", devices["speakers"]![0]!.GetValue<string>());
+
+        await game.SendAsync(new { t = "restart_audio" });
+        await game.StatusAsync(s => s["audio"]!.GetValue<bool>() && s["capture"]!.GetValue<bool>());
+        Assert.Equal(3, File.ReadAllText(Path.Combine(game.Dir, "bridge.log")).Split("microfone: Microfone stand-in").Length);
     }
 }
