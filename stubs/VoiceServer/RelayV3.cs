@@ -93,7 +93,7 @@ sealed class RelayV3(Tickets tickets)
             return;
         foreach (var listener in World(peer.Grant.Group))
             if (listener != peer && listener.Rx.Contains(peer.Tx))
-                await SendAsync(listener, packet, WebSocketMessageType.Binary);
+                await SendAsync(listener, packet);
     }
 
     private Peer[] World(string world)
@@ -144,10 +144,10 @@ sealed class RelayV3(Tickets tickets)
         }
     }
 
-    private static async Task SendAsync(Peer peer, byte[] packet, WebSocketMessageType type)
+    private static async Task SendAsync(Peer peer, byte[] packet)
     {
         await peer.Send.WaitAsync();
-        try { await peer.Socket.SendAsync(packet, type, true, CancellationToken.None); }
+        try { await peer.Socket.SendAsync(packet, WebSocketMessageType.Binary, true, CancellationToken.None); }
         catch (Exception e) when (e is WebSocketException or ObjectDisposedException) { }
         finally { peer.Send.Release(); }
     }

@@ -90,7 +90,7 @@ public class VoiceTests : IClassFixture<StandIn>
     }
 
     [Fact]
-    public async Task Protocol2PrivateCallIsHeardBothWaysAcrossAReauthorization()
+    public async Task Protocol2PrivateCallIsHeardAcrossAReauthorizationAndAnInvalidSessionDropsIt()
     {
         string call = Convert.ToHexStringLower(Guid.NewGuid().ToByteArray());
         object Session(string name) => new
@@ -110,6 +110,9 @@ public class VoiceTests : IClassFixture<StandIn>
         string log = File.ReadAllText(Path.Combine(bob.Dir, "bridge.log"));
         Assert.True(log.Split("ticket ok").Length > 2 && log.Split("conectado ao relay").Length == 2, log);
         Assert.True((await HearAsync(bob)).Left > 0.05);
+
+        await bob.SendAsync(new { t = "session", session = new { protocol = 2, api = "https://voice.example/api/voice_v2.php", callId = "x" } });
+        await bob.StatusAsync(s => s["state"]!.GetValue<string>() == "idle");
     }
 
     [Fact]
