@@ -62,7 +62,10 @@ public class BridgeTests
         Assert.Equal("Alto-falante stand-in", devices["speakers"]![0]!.GetValue<string>());
 
         await game.SendAsync(new { t = "restart_audio" });
+        int opened = 0;
+        for (int i = 0; i < 50 && opened < 2; i++, await Task.Delay(100))
+            opened = File.ReadAllText(Path.Combine(game.Dir, "bridge.log")).Split("microfone: Microfone stand-in").Length - 1;
+        Assert.Equal(2, opened);
         await game.StatusAsync(s => s["audio"]!.GetValue<bool>() && s["capture"]!.GetValue<bool>());
-        Assert.Equal(3, File.ReadAllText(Path.Combine(game.Dir, "bridge.log")).Split("microfone: Microfone stand-in").Length);
     }
 }
