@@ -52,7 +52,9 @@ sealed class Game : IAsyncDisposable
         info.Environment["DALVEREL_MIC_WAV"] = mic ?? "";
         info.Environment["DALVEREL_SPEAKER_WAV"] = Path.Combine(dir, "speaker.wav");
         info.Environment["SSL_CERT_FILE"] = StandIn.CertPem;
-        return Process.Start(info)!;
+        var process = Process.Start(info)!;
+        process.BeginOutputReadLine();
+        return process;
     }
 
     public async Task<int> PortAsync()
@@ -138,6 +140,7 @@ public sealed class StandIn : IDisposable
         info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "VoiceServer.dll"));
         info.ArgumentList.Add("--CertPem=" + CertPem);
         _process = Process.Start(info)!;
+        _process.BeginOutputReadLine();
         for (int i = 0; ; i++)
         {
             try { using var probe = new TcpClient("127.0.0.1", 47810); using var tls = new TcpClient("127.0.0.1", 443); return; }
@@ -151,12 +154,12 @@ public sealed class StandIn : IDisposable
 static class Wav
 {
     /// <summary>Um tom alto de 48 kHz, 16 bits, mono, para o microfone.</summary>
-    public static string Tone(double hz = 440, double amplitude = 0.5)
+    public static string Tone()
     {
-        string path = Path.Combine(Path.GetTempPath(), $"dalverel-tone-{hz}-{amplitude}.wav");
+        string path = Path.Combine(Path.GetTempPath(), "dalverel-tone.wav");
         using var writer = new WaveFileWriter(path, new WaveFormat(48000, 16, 1));
         for (int i = 0; i < 48000; i++)
-            writer.WriteSample((float)(amplitude * Math.Sin(2 * Math.PI * hz * i / 48000)));
+            writer.WriteSample((float)(0.5 * Math.Sin(2 * Math.PI * 440 * i / 48000)));
         return path;
     }
 

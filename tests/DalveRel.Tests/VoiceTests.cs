@@ -17,10 +17,10 @@ public class VoiceTests : IClassFixture<StandIn>
         => status["roster"]?["peers"]?.AsArray().Any(p => p!["id"]!.GetValue<uint>() == id) == true;
 
     /// <summary>Espera o alto-falante gravar mais um pouco e mede o que veio depois de agora.</summary>
-    private static async Task<(double Left, double Right)> HearAsync(Game listener, int milliseconds = 1500)
+    private static async Task<(double Left, double Right)> HearAsync(Game listener)
     {
         double from = Wav.Seconds(listener.Speaker) + 0.5;
-        await Task.Delay(milliseconds);
+        await Task.Delay(1500);
         return Wav.Rms(listener.Speaker, from);
     }
 
@@ -40,8 +40,8 @@ public class VoiceTests : IClassFixture<StandIn>
     public async Task Protocol1AliceIsHeardByBobUntilHeIsMutedOrStopsListening()
     {
         var (alice, bob, aliceId) = await TwoPlayersAsync(name => Session(name, name + _run + "-1"));
-        await using var _ = alice;
-        await using var __ = bob;
+        await using var _a = alice;
+        await using var _b = bob;
 
         Assert.True((await HearAsync(bob)).Left < 0.001);
         await alice.SendAsync(new { t = "ptt", down = true });
