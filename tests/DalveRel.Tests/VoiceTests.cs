@@ -74,9 +74,10 @@ public class VoiceTests : IClassFixture<StandIn>
         var (alice, bob, aliceId) = await TwoPlayersAsync(name => Session(name, name + _run + "-1"));
         await using var _a = alice;
         await using var _b = bob;
-        await alice.SendAsync(new { t = "session", session = Session("Alice", "Alice" + _run + "-2"), rebind = false });
+        await alice.SendAsync(new { t = "session", session = new { protocol = 1, api = Api, name = "Alice", nonce = "Alice" + _run + "-2", rebind = false } });
         await Task.Delay(1000);
-        Assert.Equal(aliceId, Id(await alice.StatusAsync(s => s["state"]!.GetValue<string>() == "online")));
+        string log = File.ReadAllText(Path.Combine(alice.Dir, "bridge.log"));
+        Assert.True(log.Contains("sessao renovada") && log.Split("conectado ao relay").Length == 2, log);
 
         await alice.SendAsync(new { t = "disconnect" });
         var idle = await alice.StatusAsync(s => s["state"]!.GetValue<string>() == "idle" && !s["audio"]!.GetValue<bool>());
