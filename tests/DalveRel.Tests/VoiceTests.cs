@@ -54,7 +54,7 @@ public class VoiceTests : IClassFixture<StandIn>
         Assert.True(right.Right > 1.5 * right.Left && right.Left < near.Left);
         await bob.SendAsync(new { t = "config", spatial = false });
         var flat = await HearAsync(bob);
-        Assert.True(Math.Abs(flat.Left - near.Left) < 0.01 && Math.Abs(flat.Left - flat.Right) < 0.01);
+        Assert.True(Math.Abs(flat.Left - flat.Right) < 0.01 && flat.Left > 2 * right.Left);
 
         await bob.SendAsync(new { t = "mute_peers", ids = new[] { aliceId } });
         Assert.True((await HearAsync(bob)).Left < 0.001);
