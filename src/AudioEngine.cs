@@ -67,6 +67,7 @@ internal sealed class AudioEngine : IDisposable
             {
                 LastError = "saida de audio indisponivel";
                 Log.Error("falha ao abrir a saida de audio", exception);
+                _output?.Dispose();
                 _output = null;
             }
 
@@ -104,6 +105,12 @@ internal sealed class AudioEngine : IDisposable
             {
                 LastError = "microfone indisponivel";
                 Log.Error("falha ao abrir o microfone", exception);
+                if (_capture != null)
+                {
+                    _capture.DataAvailable -= OnCaptured;
+                    _capture.RecordingStopped -= OnRecordingStopped;
+                    _capture.Dispose();
+                }
                 _capture = null;
                 _encoder = null;
             }

@@ -477,7 +477,7 @@ sealed class RelayLink : IAsyncDisposable
                 HandleAudio(packet);
                 break;
             case 133 when _session?.Protocol == 2 && _reauthAck is not null:
-                _reauthAck.TrySetResult(JsonNode.Parse(System.Text.Encoding.UTF8.GetString(packet[1..])) ?? throw new InvalidDataException("empty reauth ack"));
+                _reauthAck?.TrySetResult(JsonNode.Parse(System.Text.Encoding.UTF8.GetString(packet[1..])) ?? throw new InvalidDataException("empty reauth ack"));
                 break;
             case 130: // roster
                 RosterJson = System.Text.Encoding.UTF8.GetString(packet[1..]);

@@ -32,7 +32,7 @@ sealed class RoomCrypto : IDisposable
     public bool Open(ReadOnlySpan<byte> packet, Span<byte> plaintext, out int written)
     {
         written = 0;
-        if (packet.Length <= 12 + 16) return false;
+        if (packet.Length < 12 + 16) return false;
         int length = packet.Length - 12 - 16;
         if (plaintext.Length < length) return false;
         lock (_gate)
