@@ -547,7 +547,7 @@ sealed class RelayLink : IAsyncDisposable
         // the player disables speech, changes the key, or changes channel.
         if (!_state.Allows(permissionRevision, channel)) return;
         var sentAt = Environment.TickCount64;
-        byte[]? sealed_;
+        byte[]? encrypted;
         ClientWebSocket? socket;
         CancellationToken token;
         long generation;
@@ -561,19 +561,19 @@ sealed class RelayLink : IAsyncDisposable
             token = life.Token;
             generation = Interlocked.Read(ref _generation);
             if (!_rooms.TryGetValue(channel, out var room) || !_crypto.TryGetValue(room, out var roomCrypto)) return;
-            sealed_ = roomCrypto.Seal(opus);
+            encrypted = roomCrypto.Seal(opus);
             sequence = ++_sequence;
         }
 
-        if (sealed_ is null) return;
+        if (encrypted is null) return;
         // type, channel, sequence LE, sender byte, encrypted payload
-        var packet = new byte[5 + sealed_.Length];
+        var packet = new byte[5 + encrypted.Length];
         packet[0] = 1;
         packet[1] = (byte)channel;
         packet[2] = (byte)(sequence & 0xff);
         packet[3] = (byte)(sequence >> 8);
         packet[4] = 0;
-        sealed_.CopyTo(packet, 5);
+        encrypted.CopyTo(packet, 5);
 
         // Bound UDP-like queue growth. Do not await in the NAudio callback
         // thread; the send itself can wait behind WebSocket I/O.

@@ -20,7 +20,7 @@ internal sealed class V3State : IDisposable
 	private readonly object _gate = new();
 	private Dictionary<VoiceChannel, Room> _rooms = new();
 	private Dictionary<uint, Peer> _peers = new();
-	private readonly Dictionary<string, V3Crypto> _codecs = new();
+	private readonly Dictionary<string, V3Crypto> _contexts = new();
 	private long _serverRevision, _materialRevision, _expires, _configRevision;
 	private int _x, _y;
 	private string _lease = "", _prefix = "";
@@ -126,7 +126,7 @@ internal sealed class V3State : IDisposable
 		var lease = Text(root, "lease"); var prefix = Text(root, "prefix");
 		if (!Hex(lease, 32) || !Hex(prefix, 16)) throw new InvalidDataException("voice lease");
 		var revision = Number(root, "revision", 1, 9_007_199_254_740_991); var expires = Number(root, "expiresInMs", 1, 60_000); var config = Number(root, "configRevision", 0, 9_007_199_254_740_991);
-		var self = (int)Number(root, "x", 0, 65535); var self_y = (int)Number(root, "y", 0, 65535); Number(root, "z", 0, 15);
+		var selfX = (int)Number(root, "x", 0, 65535); var selfY = (int)Number(root, "y", 0, 65535); Number(root, "z", 0, 15);
 		var rooms = new Dictionary<VoiceChannel, Room>();
 		var ids = new HashSet<string>();
 		foreach (var kv in root.GetProperty("rooms").EnumerateObject())
@@ -172,10 +172,10 @@ internal sealed class V3State : IDisposable
 			var materialChanged = _lease != lease || _rooms.Count != rooms.Count || rooms.Any(kv => !_rooms.TryGetValue(kv.Key, out var oldRoom) || oldRoom != kv.Value);
 			if (materialChanged) _materialRevision++;
 			var stale = _peers.Values.Where(old => !(!materialChanged && peers.TryGetValue(old.Id, out var next) && old.Lease == next.Lease && old.Tx == next.Tx && old.Channels.SetEquals(next.Channels))).Select(p => p.Id).ToArray();
-			_lease = lease; _prefix = prefix; _rooms = rooms; _peers = peers; _serverRevision = revision; _configRevision = config; _expires = Math.Min(_expires == 0 ? long.MaxValue : _expires, Environment.TickCount64 + expires); _x = self; _y = self_y;
+			_lease = lease; _prefix = prefix; _rooms = rooms; _peers = peers; _serverRevision = revision; _configRevision = config; _expires = Math.Min(_expires == 0 ? long.MaxValue : _expires, Environment.TickCount64 + expires); _x = selfX; _y = selfY;
 			var currentKeys = rooms.Select(kv => $"{(int)kv.Key}/{kv.Value.Id}/{kv.Value.Epoch}/").ToArray();
-			var staleCodecs = _codecs.Keys.Where(key => !currentKeys.Any(keyPrefix => key.StartsWith(keyPrefix, StringComparison.Ordinal))).ToArray();
-			foreach (var key in staleCodecs) { _codecs[key].Dispose(); _codecs.Remove(key); }
+			var staleContexts = _contexts.Keys.Where(key => !currentKeys.Any(keyPrefix => key.StartsWith(keyPrefix, StringComparison.Ordinal))).ToArray();
+			foreach (var key in staleContexts) { _contexts[key].Dispose(); _contexts.Remove(key); }
 			foreach (var id in stale) _forget(id);
 			var roster = new JsonArray();
 			foreach (var peer in _peers.Values) foreach (var channel in peer.Channels) if ((listeningMask & (1 << (int)channel)) != 0 && (peer.Rx.Contains(channel) || peer.Tx == channel))
@@ -185,13 +185,13 @@ internal sealed class V3State : IDisposable
 		}
 	}
 	private static string Key(VoiceChannel channel, Room room, uint sender, string lease, string prefix) => $"{(int)channel}/{room.Id}/{room.Epoch}/{sender}/{lease}/{prefix}";
-	private V3Crypto Codec(VoiceChannel channel, Room room, uint sender, string lease, string prefix)
+	private V3Crypto Context(VoiceChannel channel, Room room, uint sender, string lease, string prefix)
 	{
 		var key = Key(channel, room, sender, lease, prefix);
-		if (!_codecs.TryGetValue(key, out var result))
+		if (!_contexts.TryGetValue(key, out var result))
 		{
-			if (_codecs.Count >= 4096) throw new InvalidDataException("voice context capacity");
-			_codecs[key] = result = new V3Crypto(_worldByte, (byte)channel, Convert.FromHexString(room.Id), Convert.FromHexString(lease), room.Epoch, sender, Convert.FromHexString(prefix), Convert.FromHexString(room.Secret));
+			if (_contexts.Count >= 4096) throw new InvalidDataException("voice context capacity");
+			_contexts[key] = result = new V3Crypto(_worldByte, (byte)channel, Convert.FromHexString(room.Id), Convert.FromHexString(lease), room.Epoch, sender, Convert.FromHexString(prefix), Convert.FromHexString(room.Secret));
 		}
 		return result;
 	}
@@ -200,7 +200,7 @@ internal sealed class V3State : IDisposable
 		lock (_gate)
 		{
 			if (_disposed || _lease.Length == 0 || Environment.TickCount64 >= _expires || !_rooms.TryGetValue(channel, out var room)) return default;
-			return (Codec(channel, room, _self, _lease, _prefix).Seal(opus), _materialRevision);
+			return (Context(channel, room, _self, _lease, _prefix).Seal(opus), _materialRevision);
 		}
 	}
 	public void Deliver(ReadOnlySpan<byte> packet, VoiceState settings, Func<uint, bool> muted, V3AudioDelivery output)
@@ -212,7 +212,7 @@ internal sealed class V3State : IDisposable
 		{
 			if (_disposed || Environment.TickCount64 >= _expires || !_rooms.TryGetValue(channel, out var room) || !_peers.TryGetValue(sender, out var peer) || !peer.Channels.Contains(channel)) return;
 			Span<byte> opus = stackalloc byte[400];
-			if (!Codec(channel, room, sender, peer.Lease, peer.Prefix).Open(packet, opus, out var count)) return;
+			if (!Context(channel, room, sender, peer.Lease, peer.Prefix).Open(packet, opus, out var count)) return;
 			if (revision != settings.ReceiveRevision || !settings.Listening(channel) || muted(sender)) return;
 			output(sender, channel, opus[..count], channel == VoiceChannel.World ? peer.X - _x : 0, channel == VoiceChannel.World ? peer.Y - _y : 0);
 		}
@@ -222,8 +222,8 @@ internal sealed class V3State : IDisposable
 		lock (_gate)
 		{
 			if (_disposed) return; _disposed = true; _materialRevision++;
-			foreach (var codec in _codecs.Values) codec.Dispose();
-			_codecs.Clear(); foreach (var id in _peers.Keys) _forget(id); _peers.Clear(); _rooms.Clear();
+			foreach (var context in _contexts.Values) context.Dispose();
+			_contexts.Clear(); foreach (var id in _peers.Keys) _forget(id); _peers.Clear(); _rooms.Clear();
 		}
 	}
 }
